@@ -170,3 +170,154 @@ int Process32NextW(snapshot_t *s, entry_t *e) {
 int Process32FirstW(snapshot_t *s, entry_t *e) { s->next = 0; return Process32NextW(s, e); }
 
 int CloseHandle(snapshot_t *s) { free(s->procs); free(s); return 1; }
+
+/* Process handles: .NET's Process.Handle names no pid on Linux, but Process.GetProcessById probes the pid with
+   kill(pid, 0) on the calling thread; GetProcessTimes and IsProcessCritical work on the last one probed. */
+static __thread int probed;
+
+int kill(pid_t pid, int sig) {
+    if (sig == 0) probed = pid;
+    return syscall(SYS_kill, pid, sig);
+}
+
+int GetProcessTimes(void *process, long long *creation, long long *exited, long long *kernel, long long *user) {
+    proc_t p;
+    if (!read_proc(probed, &p)) { errno = ESRCH; return 0; }
+    *creation = created(&p);
+    *exited = 0;
+    *kernel = ticks_to_filetime(p.stime);
+    *user = ticks_to_filetime(p.utime);
+    return 1;
+}
+
+int IsProcessCritical(void *process, int *critical) {
+    proc_t p;
+    if (!read_proc(probed, &p)) { errno = ESRCH; return 0; }
+    *critical = probed == 1;
+    return 1;
+}
+
+/* rstrtmgr */
+
+typedef struct { int pid; uint32_t low, high; } unique_t;
+typedef struct { unique_t process; WCHAR name[256], service[64]; int type; uint32_t status, session; int restartable; } info_t;
+typedef struct { int used, nfiles, napps; char **files; unique_t *apps; } session_t;
+static session_t sessions[64];
+
+static long long started(const unique_t *u) { return (long long)u->high << 32 | u->low; }
+
+/* Whether the process still runs with the creation time that u gives. */
+static int runs(const unique_t *u) { proc_t p; return read_proc(u->pid, &p) && created(&p) == started(u); }
+
+static void add(unique_t **list, int *n, unique_t u) {
+    for (int i = 0; i < *n; i++) if ((*list)[i].pid == u.pid && started(&(*list)[i]) == started(&u)) return;
+    *list = realloc(*list, (*n + 1) * sizeof **list);
+    (*list)[(*n)++] = u;
+}
+
+/* The session's affected processes: the holders of its files, then its registered processes, each once. */
+static int affected(session_t *s, unique_t **list) {
+    int *ids, n = list_pids(&ids), count = 0;
+    char real[4096];
+    proc_t p;
+    *list = NULL;
+    for (int i = 0; i < n; i++) {
+        if (!read_proc(ids[i], &p)) continue;
+        for (int f = 0; f < s->nfiles; f++) {
+            if (!realpath(s->files[f], real) || !holds(ids[i], real)) continue;
+            long long c = created(&p);
+            add(list, &count, (unique_t){ p.pid, (uint32_t)c, (uint32_t)(c >> 32) });
+            break;
+        }
+    }
+    free(ids);
+    for (int i = 0; i < s->napps; i++) add(list, &count, s->apps[i]);
+    return count;
+}
+
+static session_t *find(uint32_t session) { return session < 64 && sessions[session].used ? &sessions[session] : NULL; }
+
+int RmStartSession(uint32_t *session, int flags, WCHAR *key) {
+    char text[33];
+    for (uint32_t i = 0; i < 64; i++) {
+        if (sessions[i].used) continue;
+        sessions[i] = (session_t){ .used = 1 };
+        *session = i;
+        snprintf(text, sizeof text, "%032x", i);
+        to_utf16(text, key, 33);
+        return 0;
+    }
+    return 353;
+}
+
+int RmRegisterResources(uint32_t session, uint32_t nfiles, WCHAR **files, uint32_t napps, unique_t *apps, uint32_t nservices, WCHAR **services) {
+    session_t *s = find(session);
+    char path[4096];
+    if (!s) return 87;
+    s->files = realloc(s->files, (s->nfiles + nfiles) * sizeof *s->files);
+    for (uint32_t i = 0; i < nfiles; i++) { to_utf8(files[i], path, sizeof path); s->files[s->nfiles++] = strdup(path); }
+    for (uint32_t i = 0; i < napps; i++) add(&s->apps, &s->napps, apps[i]);
+    return 0;
+}
+
+int RmGetList(uint32_t session, uint32_t *needed, uint32_t *count, info_t *list, uint32_t *reasons) {
+    session_t *s = find(session);
+    unique_t *found;
+    proc_t p;
+    if (!s) return 87;
+    int n = affected(s, &found);
+    *needed = n;
+    *reasons = 0;
+    if (*count < (uint32_t)n) { free(found); return 234; }
+    for (int i = 0; i < n; i++) {
+        info_t *e = &list[i];
+        memset(e, 0, sizeof *e);
+        e->process = found[i];
+        int running = runs(&found[i]) && read_proc(found[i].pid, &p);
+        if (running) to_utf16(p.name, e->name, 256);
+        e->type = found[i].pid == 1 ? 1000 : 1;
+        e->status = running ? 1 : 2;
+        e->session = getsid(found[i].pid);
+        if (running && e->session != (uint32_t)getsid(0)) *reasons |= 2;
+        if (found[i].pid == 1) *reasons |= 4;
+    }
+    *count = n;
+    free(found);
+    return 0;
+}
+
+/* Whether any of the n processes still runs, after waiting up to a second for them to end. */
+static int any_runs(unique_t *list, int n) {
+    for (int wait = 0; wait <= 20; wait++) {
+        int running = 0;
+        for (int i = 0; i < n; i++) running |= runs(&list[i]);
+        if (!running) return 0;
+        usleep(50000);
+    }
+    return 1;
+}
+
+int RmShutdown(uint32_t session, uint32_t flags, void *callback) {
+    session_t *s = find(session);
+    unique_t *found;
+    if (!s) return 87;
+    int n = affected(s, &found);
+    for (int i = 0; i < n; i++) if (found[i].pid != 1 && runs(&found[i])) syscall(SYS_kill, found[i].pid, SIGTERM);
+    int running = any_runs(found, n);
+    if (running && (flags & 1)) {
+        for (int i = 0; i < n; i++) if (found[i].pid != 1 && runs(&found[i])) syscall(SYS_kill, found[i].pid, SIGKILL);
+        running = any_runs(found, n);
+    }
+    free(found);
+    return running ? 351 : 0;
+}
+
+int RmEndSession(uint32_t session) {
+    session_t *s = find(session);
+    if (!s) return 87;
+    for (int i = 0; i < s->nfiles; i++) free(s->files[i]);
+    free(s->files);
+    free(s->apps);
+    s->used = 0;
+    return 0;
+}
