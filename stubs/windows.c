@@ -197,6 +197,89 @@ int IsProcessCritical(void *process, int *critical) {
     return 1;
 }
 
+/* advapi32: a service NAME is the process whose pid /run/NAME.pid holds. */
+
+static int pidfile_pid(const char *pidfile) {
+    int pid = 0;
+    proc_t p;
+    FILE *f = fopen(pidfile, "r");
+    if (f) { if (fscanf(f, "%d", &pid) != 1) pid = 0; fclose(f); }
+    return pid > 0 && read_proc(pid, &p) ? pid : 0;
+}
+
+/* The name of the service whose process pid is, or 0. */
+static int service_of(int pid, char *name, size_t size) {
+    DIR *d = opendir("/run");
+    char path[512];
+    int found = 0;
+    for (struct dirent *e; d && !found && (e = readdir(d));) {
+        size_t n = strlen(e->d_name);
+        if (n <= 4 || strcmp(e->d_name + n - 4, ".pid")) continue;
+        snprintf(path, sizeof path, "/run/%s", e->d_name);
+        if ((found = pidfile_pid(path) == pid)) snprintf(name, size, "%.*s", (int)n - 4, e->d_name);
+    }
+    if (d) closedir(d);
+    return found;
+}
+
+static char manager;
+
+void *OpenSCManager(WCHAR *machine, WCHAR *database, uint32_t access) { return &manager; }
+
+void *OpenService(void *scm, WCHAR *name, uint32_t rights) {
+    char service[1024], path[1100];
+    to_utf8(name, service, sizeof service);
+    snprintf(path, sizeof path, "/run/%s.pid", service);
+    if (access(path, F_OK)) { errno = 1060; return NULL; }
+    return strdup(path);
+}
+
+typedef struct { uint32_t type, state, controls, exit, specific, checkpoint, wait, pid, flags; } status_t;
+
+int QueryServiceStatusEx(char *service, int level, status_t *status, int size, int *needed) {
+    int pid = pidfile_pid(service);
+    *status = (status_t){ .type = 0x10, .state = pid ? 4 : 1, .controls = 1, .pid = pid };
+    *needed = 36;
+    return 1;
+}
+
+int ControlService(char *service, uint32_t control, status_t *status) {
+    int pid = pidfile_pid(service);
+    if (!pid) { errno = 1062; return 0; }
+    syscall(SYS_kill, pid, SIGTERM);
+    *status = (status_t){ .type = 0x10, .state = 3, .controls = 1, .pid = pid };
+    return 1;
+}
+
+int CloseServiceHandle(void *handle) { if (handle != &manager) free(handle); return 1; }
+
+/* user32: every process has one window, its pid, holding one progress bar, its pid with bit 30 set. */
+
+#define BAR ((intptr_t)1 << 30)
+typedef int (*visitor_t)(intptr_t window, intptr_t parameter);
+
+int EnumWindows(visitor_t visit, intptr_t parameter) {
+    int *ids, n = list_pids(&ids);
+    proc_t p;
+    for (int i = 0; i < n; i++) if (read_proc(ids[i], &p) && !visit(ids[i], parameter)) break;
+    if (n >= 0) free(ids);
+    return 1;
+}
+
+int EnumChildWindows(intptr_t window, visitor_t visit, intptr_t parameter) { visit(window | BAR, parameter); return 1; }
+
+uint32_t GetWindowThreadProcessId(intptr_t window, uint32_t *pid) { return *pid = window & ~BAR; }
+
+int GetClassNameW(intptr_t window, WCHAR *name, int size) { return to_utf16(window & BAR ? "msctls_progress32" : "#32770", name, size); }
+
+intptr_t SendMessageTimeoutW(intptr_t bar, uint32_t message, intptr_t first, intptr_t second, uint32_t flags, uint32_t timeout, intptr_t *result) {
+    if (!bar) { errno = 1400; return 0; }
+    if (message == 0x406) fprintf(stderr, "progress bar of PID %ld: range %ld-%ld\n", (long)(bar & ~BAR), (long)first, (long)second);
+    if (message == 0x402) fprintf(stderr, "progress bar of PID %ld: %ld%%\n", (long)(bar & ~BAR), (long)first);
+    *result = 0;
+    return 1;
+}
+
 /* rstrtmgr */
 
 typedef struct { int pid; uint32_t low, high; } unique_t;
@@ -274,8 +357,11 @@ int RmGetList(uint32_t session, uint32_t *needed, uint32_t *count, info_t *list,
         memset(e, 0, sizeof *e);
         e->process = found[i];
         int running = runs(&found[i]) && read_proc(found[i].pid, &p);
+        char service[64];
+        int is_service = service_of(found[i].pid, service, sizeof service);
         if (running) to_utf16(p.name, e->name, 256);
-        e->type = found[i].pid == 1 ? 1000 : 1;
+        if (is_service) to_utf16(service, e->service, 64);
+        e->type = found[i].pid == 1 ? 1000 : is_service ? 3 : 1;
         e->status = running ? 1 : 2;
         e->session = getsid(found[i].pid);
         if (running && e->session != (uint32_t)getsid(0)) *reasons |= 2;
@@ -297,17 +383,20 @@ static int any_runs(unique_t *list, int n) {
     return 1;
 }
 
+/* Sends sig to each of the n processes that still runs, pid 1 and services aside. */
+static void stop(unique_t *list, int n, int sig) {
+    char service[64];
+    for (int i = 0; i < n; i++) if (list[i].pid != 1 && !service_of(list[i].pid, service, sizeof service) && runs(&list[i])) syscall(SYS_kill, list[i].pid, sig);
+}
+
 int RmShutdown(uint32_t session, uint32_t flags, void *callback) {
     session_t *s = find(session);
     unique_t *found;
     if (!s) return 87;
     int n = affected(s, &found);
-    for (int i = 0; i < n; i++) if (found[i].pid != 1 && runs(&found[i])) syscall(SYS_kill, found[i].pid, SIGTERM);
+    stop(found, n, SIGTERM);
     int running = any_runs(found, n);
-    if (running && (flags & 1)) {
-        for (int i = 0; i < n; i++) if (found[i].pid != 1 && runs(&found[i])) syscall(SYS_kill, found[i].pid, SIGKILL);
-        running = any_runs(found, n);
-    }
+    if (running && (flags & 1)) { stop(found, n, SIGKILL); running = any_runs(found, n); }
     free(found);
     return running ? 351 : 0;
 }

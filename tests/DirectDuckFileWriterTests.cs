@@ -102,4 +102,22 @@ public class DirectDuckFileWriterTests : IDisposable {
         foreach (string line in new[] { "HOLDER_FINAL: " + installers, "FILE_IN_USE: " + others, "still using target after automatic release" }) Assert.Contains(line, report);
         Assert.False(installer.HasExited); Assert.False(other.HasExited);
     }
+
+    [Fact]
+    public void WriteStopsAHoldingServiceThroughTheServiceManager() {
+        string target = Make("a.txt", "old"); Process holder = Hold(target); string pidfile = "/run/duck" + holder.Id + ".pid";
+        File.WriteAllText(pidfile, holder.Id + "\n");
+        try { Assert.Equal(0, DirectDuckFileWriter.Write(new[] { target }, new[] { Make("a.src", "new") }, 1, new int[0], true, false)); } finally { File.Delete(pidfile); }
+        Assert.Contains("RELEASE: sleep (PID " + holder.Id + ", service duck" + holder.Id + "): service stopped", Report()); Assert.Equal("new", File.ReadAllText(target));
+    }
+
+    [Fact]
+    public void WriteMovesTheInstallersProgressBar() {
+        Process installer = Process.Start("sleep", "60"); holders.Add(installer);
+        Process helper = Process.Start(new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "example.dll"), "write", Path.Combine(folder, "a.txt") + "=" + Make("a.src", "new"), "--installer", installer.Id.ToString(), "--report", DirectDuckFileWriter.ReportFile }) { RedirectStandardError = true, RedirectStandardOutput = true });
+        string[] bar = helper.StandardError.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Where(line => line.StartsWith("progress bar of PID " + installer.Id + ": ")).ToArray();
+        helper.WaitForExit();
+        Assert.Equal(0, helper.ExitCode); Assert.Contains("phase=PREPARE", Report());
+        Assert.EndsWith("range 0-100", bar[0]); Assert.EndsWith(": 100%", bar[bar.Length - 1]); Assert.True(bar.Length > 2);
+    }
 }
