@@ -301,19 +301,21 @@ static void add(unique_t **list, int *n, unique_t u) {
 /* The session's affected processes: the holders of its files, then its registered processes, each once. */
 static int affected(session_t *s, unique_t **list) {
     int *ids, n = list_pids(&ids), count = 0;
-    char real[4096];
+    char (*real)[4096] = calloc(s->nfiles + 1, sizeof *real);
     proc_t p;
     *list = NULL;
+    for (int f = 0; f < s->nfiles; f++) if (!realpath(s->files[f], real[f])) real[f][0] = 0;
     for (int i = 0; i < n; i++) {
         if (!read_proc(ids[i], &p)) continue;
         for (int f = 0; f < s->nfiles; f++) {
-            if (!realpath(s->files[f], real) || !holds(ids[i], real)) continue;
+            if (!real[f][0] || !holds(ids[i], real[f])) continue;
             long long c = created(&p);
             add(list, &count, (unique_t){ p.pid, (uint32_t)c, (uint32_t)(c >> 32) });
             break;
         }
     }
-    free(ids);
+    if (n >= 0) free(ids);
+    free(real);
     for (int i = 0; i < s->napps; i++) add(list, &count, s->apps[i]);
     return count;
 }
@@ -356,7 +358,7 @@ int RmGetList(uint32_t session, uint32_t *needed, uint32_t *count, info_t *list,
         info_t *e = &list[i];
         memset(e, 0, sizeof *e);
         e->process = found[i];
-        int running = runs(&found[i]) && read_proc(found[i].pid, &p);
+        int running = read_proc(found[i].pid, &p) && created(&p) == started(&found[i]);
         char service[64];
         int is_service = service_of(found[i].pid, service, sizeof service);
         if (running) to_utf16(p.name, e->name, 256);
