@@ -33,11 +33,12 @@ static void to_utf8(const WCHAR *s, char *out, size_t size) {
 static int to_utf16(const char *s, WCHAR *out, int size) {
     const unsigned char *p = (const unsigned char *)s;
     int n = 0;
-    while (*p && n + 2 < size) {
+    while (*p) {
         uint32_t c = *p++;
         int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
         if (more) c &= 0x3F >> more;
         while (more-- && (*p & 0xC0) == 0x80) c = c << 6 | (*p++ & 63);
+        if (n + (c >= 0x10000) + 1 >= size) break;
         if (c >= 0x10000) { out[n++] = 0xD800 + ((c - 0x10000) >> 10); out[n++] = 0xDC00 + (c & 0x3FF); }
         else out[n++] = c;
     }
