@@ -184,20 +184,22 @@ public static class DirectDuckFileWriter {
                 int id = holder.Process.Id; long started = Started(holder.Process); ProcessInfo? root = null;
                 // The walk climbs at most 8 parents and stops at IDs at or below 4,
                 // self-parenting, protected IDs, or a parent that started later than its child (a
-                // reused parent ID). It also stops at a parent running a different executable. The
+                // reused parent ID). It also stops at a parent running a different executable, and at one
+                // that has exited or can't be read, keeping the root found so far. The
                 // root is the oldest ancestor of the same executable, which a launcher might use
                 // to restart the holder.
                 for (int steps = 0; steps < 8; steps++) {
                     int parentId = ParentId(id);
                     if (parentId <= 4 || parentId == id || protectedIds.Contains(parentId)) break;
-                    Process parent = Process.GetProcessById(parentId);
+                    Process parent = null;
                     try {
+                        parent = Process.GetProcessById(parentId);
                         long parentStarted = parent.StartTime.ToFileTimeUtc();
                         if (parentStarted >= started || !string.Equals(parent.MainModule.FileName, path, StringComparison.OrdinalIgnoreCase)) break;
                         ProcessInfo candidate = new ProcessInfo { Process=Identity(parentId,parentStarted), Name=parent.ProcessName, Session=(uint)parent.SessionId, Type=1 };
                         if (Protected(candidate,protectedIds) != null) break;
                         root=candidate; id=parentId; started=parentStarted;
-                    } finally { if (parent != null) parent.Dispose(); }
+                    } catch (Exception) when (root.HasValue) { break; } finally { if (parent != null) parent.Dispose(); }
                 }
                 return root;
             }
