@@ -249,7 +249,7 @@ public static class DirectDuckFileWriter {
             // access. Errors 32 and 33 (sharing and lock violations) mean another process holds
             // the file and the path counts as occupied. Any other error ends the preview with 20,
             // because closing applications would not make that file writable.
-            for (int i=0;i<files.Length;i++){bool directory=string.IsNullOrEmpty(sources[i]); if(File.Exists(files[i])){SafeFileHandle probe=CreateFileW(files[i],unchecked((uint)(0x40000000|(directory?0x00010000:0))),1,IntPtr.Zero,3,0,IntPtr.Zero);if(!probe.IsInvalid){probe.Dispose();}else{int code=Marshal.GetLastWin32Error();probe.Dispose();if(code==32||code==33) occupied.Add(files[i]); else {Log("FILE_NOT_WRITABLE: "+files[i]+": Windows "+code+" "+new Win32Exception(code).Message);return 20;}}}}
+            for (int i=0;i<files.Length;i++){bool delete=string.IsNullOrEmpty(sources[i]); if(File.Exists(files[i])){SafeFileHandle probe=CreateFileW(files[i],unchecked((uint)(0x40000000|(delete?0x00010000:0))),1,IntPtr.Zero,3,0,IntPtr.Zero);if(!probe.IsInvalid){probe.Dispose();}else{int code=Marshal.GetLastWin32Error();probe.Dispose();if(code==32||code==33) occupied.Add(files[i]); else {Log("FILE_NOT_WRITABLE: "+files[i]+": Windows "+code+" "+new Win32Exception(code).Message);return 20;}}}}
             if(occupied.Count==0){Log("OCCUPANCY_NONE");return 0;}
             SortedSet<string> names=new SortedSet<string>(StringComparer.OrdinalIgnoreCase);LogHolders("HOLDER_PREVIEW",occupied.ToArray(),names);
             // At most five names are shown, followed by a trailing marker. An empty set falls back
@@ -305,7 +305,7 @@ public static class DirectDuckFileWriter {
         }
         foreach(ProcessInfo holder in requested){
             try{if(holder.Type==3) continue;
-                foreach(ProcessInfo current in Holders(files)){ProcessInfo item=current;if(!Same(holder,item)||Protected(item,protectedIds)!=null)continue;using(Process process=Process.GetProcessById(item.Process.Id)){IntPtr handle=process.Handle;long created,exited,kernel,user;if(GetProcessTimes(handle,out created,out exited,out kernel,out user)&&created==Started(item.Process)){process.Kill();bool exitedCleanly=process.WaitForExit(3000);Log("FORCE_EXIT: "+Label(item)+"; stopped="+exitedCleanly);progress=exitedCleanly||progress;}}}
+                foreach(ProcessInfo item in Holders(files)){if(!Same(holder,item)||Protected(item,protectedIds)!=null)continue;using(Process process=Process.GetProcessById(item.Process.Id)){long created,exited,kernel,user;if(GetProcessTimes(process.Handle,out created,out exited,out kernel,out user)&&created==Started(item.Process)){process.Kill();bool exitedCleanly=process.WaitForExit(3000);Log("FORCE_EXIT: "+Label(item)+"; stopped="+exitedCleanly);progress=exitedCleanly||progress;}}}
             } catch(ArgumentException) { progress=true; } catch(Exception error) { Log("BLOCKED: "+Label(holder)+": "+error.Message); }
         }
         if(!progress) LogHolders("HOLDER_AFTER", files, null);
@@ -317,15 +317,15 @@ public static class DirectDuckFileWriter {
             Stopwatch timer=Stopwatch.StartNew();
             while(true){
                 List<string> occupied=new List<string>(); bool consentRequired=false;
-                for(int i=0;i<files.Length;i++){ if(streams[i]!=null)continue; bool directory=string.IsNullOrEmpty(sources[i]);
-                    if(directory && !File.Exists(files[i]))continue; Directory.CreateDirectory(Path.GetDirectoryName(files[i]));
+                for(int i=0;i<files.Length;i++){ if(streams[i]!=null)continue; bool delete=string.IsNullOrEmpty(sources[i]);
+                    if(delete && !File.Exists(files[i]))continue; Directory.CreateDirectory(Path.GetDirectoryName(files[i]));
                     // The handle shares read access only, so once it is open no other process can
                     // write or delete the file until the stream is disposed. A path with no source
                     // is opened with delete access and must already exist (OPEN_EXISTING). Any
                     // other path is created if it is missing (OPEN_ALWAYS). Handles already
                     // acquired are kept across retries, so a file freed early cannot be taken back
                     // while the others are being released.
-                    SafeFileHandle handle=CreateFileW(files[i],unchecked((uint)(0x40000000|(directory?0x00010000:0))),1,IntPtr.Zero,directory?3U:4U,0,IntPtr.Zero);
+                    SafeFileHandle handle=CreateFileW(files[i],unchecked((uint)(0x40000000|(delete?0x00010000:0))),1,IntPtr.Zero,delete?3U:4U,0,IntPtr.Zero);
                     // Only sharing or lock violations lead to a release attempt. The first
                     // clientCount paths are governed by allowCloseClient and the rest by
                     // allowCloseCamera. A path without consent still counts as occupied but sets
